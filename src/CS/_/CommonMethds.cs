@@ -38,13 +38,13 @@ namespace XimalayaAudioDownloader
 
             DataGridViewTextBoxColumn FileNameColumn = new DataGridViewTextBoxColumn();
             FileNameColumn.HeaderText = "文件名称";
-            FileNameColumn.Width = DownloadList.Width - 40 - 70 - 100 - 70 - 70 - 70 - 80;
+            FileNameColumn.Width = Math.Max(FileNameColumn.MinimumWidth, DownloadList.Width - 40 - 70 - 100 - 70 - 70 - 70 - 80);
             FileNameColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             DownloadList.Columns.Add(FileNameColumn);
 
             DataGridViewTextBoxColumn downLoadURLColumn = new DataGridViewTextBoxColumn();
             downLoadURLColumn.HeaderText = "下载地址";
-            downLoadURLColumn.Width = 0;
+            downLoadURLColumn.Width = Math.Max(downLoadURLColumn.MinimumWidth, 0);
             downLoadURLColumn.Visible = false;
             DownloadList.Columns.Add(downLoadURLColumn);
 
