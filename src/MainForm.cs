@@ -26,6 +26,7 @@ namespace XimalayaAudioDownloader
             UrlBox.SetBounds(10, 10, 790, 25);
             ParseButton.SetBounds(810, 8, 80, 27);
             ParseButton.Text = "解析";
+            ParseButton.Click += ParseButton_Click;
 
             //保存目录和下载、列表按钮
             FolderBox.SetBounds(10, 45, 610, 25);
@@ -52,6 +53,53 @@ namespace XimalayaAudioDownloader
             StateLabel.Text = "就绪";
 
             this.Controls.AddRange(new Control[] { UrlBox, ParseButton, FolderBox, DownloadButton, SaveListButton, LoadListButton, SirialTree, DownloadList, StateLabel });
+        }
+
+        //解析网址，把音频加入下载列表
+        private void ParseButton_Click(object sender, EventArgs e)
+        {
+            string url = UrlBox.Text.Trim();
+            int count;
+            if (url.Contains("lizhi.fm"))
+            {
+                CommonAudioInfo[] sounds = CommonMethds.GetLizhiSounds(url);
+                if (sounds == null)
+                {
+                    StateLabel.Text = "当前网址不正确";
+                    return;
+                }
+                foreach (CommonAudioInfo sound in sounds)
+                    AddAudioRow(sound.ID, sound.SirialName, sound.Title, sound.FilePath, sound.Duration.ToString());
+                count = sounds.Length;
+            }
+            else
+            {
+                string ids = CommonMethds.GetSoundIDs(url);
+                if (ids == "当前网址不正确")
+                {
+                    StateLabel.Text = ids;
+                    return;
+                }
+                count = CommonMethds.SoundsCount(ids) + 1;
+                for (int i = 1; i <= count; i++)
+                {
+                    AudioInfo ai = CommonMethds.GetAudioInfo(CommonMethds.getSoundIDByIndex(ids, i));
+                    AddAudioRow(ai.album_id, ai.album_title, ai.title, ai.play_path, ai.duration);
+                }
+            }
+            StateLabel.Text = "共解析到" + count + "个音频";
+        }
+
+        //添加一行到下载列表，专辑名称加到专辑树
+        private void AddAudioRow(string sirialID, string sirialName, string title, string url, string duration)
+        {
+            DownloadList.Rows.Add(true, sirialID, sirialName, title + Path.GetExtension(url), url, duration, "", "", 0);
+            if (!CommonMethds.haveNodeInTreeView(SirialTree, sirialName))
+            {
+                TreeNode node = new TreeNode(sirialName);
+                node.Checked = true;
+                SirialTree.Nodes["RootNode"].Nodes.Add(node);
+            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System.Linq;
+using System.Net;
 using System.Windows.Forms;
+using FakeSites;
 using Xunit;
 
 // WinForms 在 Mono 下不宜多线程同时运行，测试逐个执行
@@ -9,6 +11,37 @@ namespace XimalayaAudioDownloader
 {
     public class MainFormTests
     {
+        //网站替身：在空闲端口启动一次，代理指向它
+        static readonly int SitesPort = SiteServer.Start(0);
+
+        public MainFormTests()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", SitesPort);
+        }
+
+        //像用户一样：显示主窗口，逐个粘贴网址并点击解析
+        static MainForm Parse(params string[] urls)
+        {
+            MainForm form = new MainForm();
+            form.Show();
+            foreach (string url in urls)
+            {
+                form.UrlBox.Text = url;
+                form.ParseButton.PerformClick();
+            }
+            return form;
+        }
+
+        static object[] Column(MainForm form, int index)
+        {
+            return form.DownloadList.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[index].Value).ToArray();
+        }
+
+        static string[] Sirials(MainForm form)
+        {
+            return form.SirialTree.Nodes["RootNode"].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+        }
+
         //J1：主窗口有九列的下载列表和专辑树
         [Fact]
         public void MainFormHoldsDownloadListAndSirialTree()
@@ -19,6 +52,53 @@ namespace XimalayaAudioDownloader
                     form.DownloadList.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText));
                 Assert.Equal("全部专辑", form.SirialTree.Nodes["RootNode"].Text);
             }
+        }
+
+        //J2：喜马拉雅专辑的三集加入列表，专辑加到专辑树
+        [Fact]
+        public void ParseAlbumListsItsTracks()
+        {
+            using (MainForm form = Parse(SiteServer.AlbumUrl))
+            {
+                Assert.Equal(new object[] { true, "2000", "测试专辑", "第一集 开篇.m4a", "http://fdfs.xmcdn.com/group1/M00/30001.m4a", "125", "", "", 0 },
+                    form.DownloadList.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value));
+                Assert.Equal(new object[] { "第一集 开篇.m4a", "第二集.m4a", "第三集.m4a" }, Column(form, 3));
+                Assert.Equal("http://fdfs.xmcdn.com/group1/M00/30003.m4a", form.DownloadList.Rows[2].Cells[4].Value);
+                Assert.Equal(new[] { "测试专辑" }, Sirials(form));
+            }
+        }
+
+        //J3：荔枝FM电台的两期加入列表，电台加到专辑树
+        [Fact]
+        public void ParseRadioListsItsTracks()
+        {
+            using (MainForm form = Parse(SiteServer.RadioUrl))
+            {
+                Assert.Equal(new object[] { "电台第一期.mp3", "电台第二期.mp3" }, Column(form, 3));
+                Assert.Equal(new object[] { "600", "420" }, Column(form, 5));
+                Assert.Equal(new[] { "测试电台" }, Sirials(form));
+            }
+        }
+
+        //J2：没有 sound_ids 的网页
+        [Fact]
+        public void ParseWrongAlbumShowsMessage()
+        {
+            using (MainForm form = Parse("http://www.ximalaya.com/1000/album/9"))
+            {
+                Assert.Equal("当前网址不正确", form.StateLabel.Text);
+                Assert.Equal(0, form.DownloadList.Rows.Count);
+            }
+        }
+
+        //J8：按序号取列表中的一项，从 1 数起
+        [Fact]
+        public void ItemByIndexGivesFirstAndLast()
+        {
+            Assert.Equal("1", CommonMethds.getSoundIDByIndex("1,22,333", 1));
+            Assert.Equal("333", CommonMethds.getSoundIDByIndex("1,22,333", 3));
+            Assert.Equal("a", CommonMethds.getQingtingSoundByIndex("a}bb}ccc", 1));
+            Assert.Equal("ccc", CommonMethds.getQingtingSoundByIndex("a}bb}ccc", 3));
         }
     }
 }
