@@ -33,6 +33,7 @@ namespace XimalayaAudioDownloader
             FolderBox.Text = Path.Combine(Application.StartupPath, "Download");
             DownloadButton.SetBounds(630, 43, 80, 27);
             DownloadButton.Text = "开始下载";
+            DownloadButton.Click += DownloadButton_Click;
             SaveListButton.SetBounds(720, 43, 80, 27);
             SaveListButton.Text = "保存列表";
             LoadListButton.SetBounds(810, 43, 80, 27);
@@ -88,6 +89,17 @@ namespace XimalayaAudioDownloader
                 }
             }
             StateLabel.Text = "共解析到" + count + "个音频";
+        }
+
+        //下载选中的音频到保存目录
+        private void DownloadButton_Click(object sender, EventArgs e)
+        {
+            Directory.CreateDirectory(FolderBox.Text);
+            foreach (DataGridViewRow row in DownloadList.Rows)
+            {
+                if ((bool)row.Cells[0].Value)
+                    CommonMethds.DownloadFile(row.Cells[4].Value.ToString(), Path.Combine(FolderBox.Text, row.Cells[3].Value.ToString()), row, StateLabel);
+            }
         }
 
         //添加一行到下载列表，专辑名称加到专辑树

@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
@@ -88,6 +90,62 @@ namespace XimalayaAudioDownloader
             {
                 Assert.Equal("当前网址不正确", form.StateLabel.Text);
                 Assert.Equal(0, form.DownloadList.Rows.Count);
+            }
+        }
+
+        //J4：下载选中的两集，文件与替身给出的字节相同，行里显示大小和 100 并取消选择
+        [Fact]
+        public void DownloadWritesCheckedRows()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            using (MainForm form = Parse(SiteServer.AlbumUrl))
+            {
+                form.DownloadList.Rows[2].Cells[0].Value = false;
+                form.FolderBox.Text = folder;
+                form.DownloadButton.PerformClick();
+                for (int i = 0; i < 2; i++)
+                {
+                    byte[] served = new WebClient().DownloadData((string)form.DownloadList.Rows[i].Cells[4].Value);
+                    Assert.Equal(served, File.ReadAllBytes(Path.Combine(folder, (string)form.DownloadList.Rows[i].Cells[3].Value)));
+                }
+                Assert.Equal(new object[] { "0.42MB", "0.19MB", "" }, Column(form, 6));
+                Assert.Equal(new object[] { 100, 100, 0 }, Column(form, 8));
+                Assert.Equal(new object[] { false, false, false }, Column(form, 0));
+                Assert.False(File.Exists(Path.Combine(folder, "第三集.m4a")));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        //J4：替身应答 404 的网址，状态栏显示错误
+        [Fact]
+        public void DownloadFailingUrlShowsError3()
+        {
+            using (MainForm form = Parse(SiteServer.RadioUrl))
+            {
+                form.DownloadList.Rows[0].Cells[4].Value = "http://cdn5.lizhi.fm/audio/404.mp3";
+                form.DownloadList.Rows[1].Cells[0].Value = false;
+                form.FolderBox.Text = Path.GetTempPath();
+                form.DownloadButton.PerformClick();
+                Assert.Equal("网络连接超时，请检查网络连接后重试！(Error3)", form.StateLabel.Text);
+                Assert.Equal(true, form.DownloadList.Rows[0].Cells[0].Value);
+            }
+        }
+
+        //J4：进度为 50 的单元格左半画进度条，右半不画
+        [Fact]
+        public void ProgressCellPaintsItsBar()
+        {
+            using (MainForm form = Parse(SiteServer.RadioUrl))
+            {
+                form.DownloadList.Rows[0].Cells[8].Value = 50;
+                Rectangle cell = form.DownloadList.GetCellDisplayRectangle(8, 0, false);
+                using (Bitmap bitmap = new Bitmap(form.DownloadList.Width, form.DownloadList.Height))
+                {
+                    form.DownloadList.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+                    int y = cell.Y + cell.Height / 2;
+                    Assert.Equal(Color.MediumTurquoise.ToArgb(), bitmap.GetPixel(cell.X + 4, y).ToArgb());
+                    Assert.NotEqual(Color.MediumTurquoise.ToArgb(), bitmap.GetPixel(cell.Right - 4, y).ToArgb());
+                }
             }
         }
 

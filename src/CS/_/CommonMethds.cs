@@ -66,7 +66,7 @@ namespace XimalayaAudioDownloader
             SpeedColumn.Width = 90;
             DownloadList.Columns.Add(SpeedColumn);
 
-            DataGridViewTextBoxColumn ProgressColumn = new DataGridViewTextBoxColumn();
+            DataGridViewProgressBarColumn ProgressColumn = new DataGridViewProgressBarColumn();
             ProgressColumn.HeaderText = "下载进度";
             ProgressColumn.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleCenter;
             ProgressColumn.Width = 80;
@@ -310,13 +310,13 @@ namespace XimalayaAudioDownloader
                     osize = st.Read(by, 0, by.Length);
                     Application.DoEvents();
                     //****以下做进度显示
-                    if (totalBytes >= 100) row.Cells[8].Value = ((int)totalDownloadedByte / (totalBytes / 100)).ToString() + "%";
+                    if (totalBytes >= 100) row.Cells[8].Value = (int)(totalDownloadedByte / (totalBytes / 100));
                     row.Cells[7].Value = (totalDownloadedByte / 1024.0 / totalTime).ToString("f2") + "KB/S";
 
                     Application.DoEvents();
                 }
                 row.Cells[0].Value = false;
-                row.Cells[8].Value = "100%";
+                row.Cells[8].Value = 100;
                 so.Close();
                 st.Close();
                 timer.Dispose();
@@ -420,7 +420,7 @@ namespace XimalayaAudioDownloader
                     dgv.Rows[rowts].Cells[5].Value = UNIT["TIMELENGTH"].InnerText;
                     dgv.Rows[rowts].Cells[6].Value = UNIT["FILELENGTH"].InnerText;
                     dgv.Rows[rowts].Cells[7].Value = UNIT["SPEED"].InnerText;
-                    dgv.Rows[rowts].Cells[8].Value = UNIT["PROGRESS"].InnerText;
+                    dgv.Rows[rowts].Cells[8].Value = int.Parse(UNIT["PROGRESS"].InnerText);
 
                     if (!haveNodeInTreeView(SirialTree, UNIT["SIRIALNAME"].InnerText))
                     {
