@@ -16,6 +16,7 @@ namespace XimalayaAudioDownloader
         internal TreeView SirialTree = new TreeView();
         internal DataGridView DownloadList = new DataGridView();
         internal Label StateLabel = new Label();
+        const string ListFilter = "下载列表 (*.xml)|*.xml";
 
         public MainForm()
         {
@@ -36,13 +37,16 @@ namespace XimalayaAudioDownloader
             DownloadButton.Click += DownloadButton_Click;
             SaveListButton.SetBounds(720, 43, 80, 27);
             SaveListButton.Text = "保存列表";
+            SaveListButton.Click += SaveListButton_Click;
             LoadListButton.SetBounds(810, 43, 80, 27);
             LoadListButton.Text = "导入列表";
+            LoadListButton.Click += LoadListButton_Click;
 
             //专辑树
             SirialTree.SetBounds(10, 80, 180, 480);
             SirialTree.CheckBoxes = true;
             SirialTree.Nodes.Add("RootNode", "全部专辑");
+            SirialTree.AfterCheck += SirialTree_AfterCheck;
 
             //下载列表
             DownloadList.SetBounds(200, 80, 690, 480);
@@ -99,6 +103,35 @@ namespace XimalayaAudioDownloader
             {
                 if ((bool)row.Cells[0].Value)
                     CommonMethds.DownloadFile(row.Cells[4].Value.ToString(), Path.Combine(FolderBox.Text, row.Cells[3].Value.ToString()), row, StateLabel);
+            }
+        }
+
+        //保存下载列表
+        private void SaveListButton_Click(object sender, EventArgs e)
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog())
+            {
+                dialog.Filter = ListFilter;
+                if (dialog.ShowDialog() == DialogResult.OK) CommonMethds.DataGridView2Xml(DownloadList, dialog.FileName);
+            }
+        }
+
+        //导入下载列表
+        private void LoadListButton_Click(object sender, EventArgs e)
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.Filter = ListFilter;
+                if (dialog.ShowDialog() == DialogResult.OK) CommonMethds.Xml2DataGridView(DownloadList, SirialTree, dialog.FileName);
+            }
+        }
+
+        //勾选或取消专辑时，同样勾选或取消该专辑的音频
+        private void SirialTree_AfterCheck(object sender, TreeViewEventArgs e)
+        {
+            foreach (DataGridViewRow row in DownloadList.Rows)
+            {
+                if (row.Cells[2].Value.ToString() == e.Node.Text) row.Cells[0].Value = e.Node.Checked;
             }
         }
 

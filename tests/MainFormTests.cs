@@ -1,7 +1,9 @@
 using System.Drawing;
 using System.IO;
+using System;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using FakeSites;
 using Xunit;
@@ -42,6 +44,31 @@ namespace XimalayaAudioDownloader
         static string[] Sirials(MainForm form)
         {
             return form.SirialTree.Nodes["RootNode"].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+        }
+
+        static object[] Cells(MainForm form)
+        {
+            return form.DownloadList.Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>().Select(c => c.Value)).ToArray();
+        }
+
+        //调用期间关掉弹出的消息框（Mono 的 MessageBoxForm），返回它的文字
+        static string CloseMessageBox(Action call)
+        {
+            string text = null;
+            using (Timer timer = new Timer())
+            {
+                timer.Interval = 100;
+                timer.Tick += (s, e) =>
+                {
+                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                    if (box == null) return;
+                    text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                    box.Close();
+                };
+                timer.Start();
+                call();
+            }
+            return text;
         }
 
         //J1：主窗口有九列的下载列表和专辑树
@@ -146,6 +173,53 @@ namespace XimalayaAudioDownloader
                     Assert.Equal(Color.MediumTurquoise.ToArgb(), bitmap.GetPixel(cell.X + 4, y).ToArgb());
                     Assert.NotEqual(Color.MediumTurquoise.ToArgb(), bitmap.GetPixel(cell.Right - 4, y).ToArgb());
                 }
+            }
+        }
+
+        //J5、J6：保存的列表导入后行相同（含选择和进度），每个专辑在树里只出现一次
+        [Fact]
+        public void SavedListLoadsBack()
+        {
+            string path = Path.GetTempFileName();
+            using (MainForm form = Parse(SiteServer.AlbumUrl, SiteServer.RadioUrl))
+            using (MainForm loaded = new MainForm())
+            {
+                form.DownloadList.Rows[0].Cells[0].Value = false;
+                form.DownloadList.Rows[0].Cells[6].Value = "0.42MB";
+                form.DownloadList.Rows[0].Cells[8].Value = 100;
+                Assert.Equal("保存下载列表成功！", CloseMessageBox(() => CommonMethds.DataGridView2Xml(form.DownloadList, path)));
+                Assert.Null(CloseMessageBox(() => CommonMethds.Xml2DataGridView(loaded.DownloadList, loaded.SirialTree, path)));
+                Assert.Equal(Cells(form), Cells(loaded));
+                Assert.Equal(new[] { "测试专辑", "测试电台" }, Sirials(loaded));
+            }
+            File.Delete(path);
+        }
+
+        //J6：不是列表的文件
+        [Fact]
+        public void LoadWrongFileShowsMessage()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "不是列表");
+            using (MainForm form = new MainForm())
+            {
+                Assert.Equal("错误的列表文件，请重新选择！", CloseMessageBox(() => CommonMethds.Xml2DataGridView(form.DownloadList, form.SirialTree, path)));
+                Assert.Equal(0, form.DownloadList.Rows.Count);
+            }
+            File.Delete(path);
+        }
+
+        //J7：取消或勾选专辑，只改变该专辑的音频
+        [Fact]
+        public void SirialNodeChecksItsRows()
+        {
+            using (MainForm form = Parse(SiteServer.AlbumUrl, SiteServer.RadioUrl))
+            {
+                TreeNode album = form.SirialTree.Nodes["RootNode"].Nodes[0];
+                album.Checked = false;
+                Assert.Equal(new object[] { false, false, false, true, true }, Column(form, 0));
+                album.Checked = true;
+                Assert.Equal(new object[] { true, true, true, true, true }, Column(form, 0));
             }
         }
 
