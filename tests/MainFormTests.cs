@@ -1,6 +1,6 @@
+using System;
 using System.Drawing;
 using System.IO;
-using System;
 using System.Linq;
 using System.Net;
 using System.Reflection;

@@ -75,7 +75,7 @@ namespace FakeSites
                     NetworkStream stream = client.GetStream();
                     StreamReader reader = new StreamReader(stream, Encoding.ASCII);
                     string[] request = reader.ReadLine().Split(' ');
-                    while (reader.ReadLine() != "") { }
+                    while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                     Uri uri;
                     string type = "text/html; charset=utf-8";
                     byte[] body = Uri.TryCreate(request[1], UriKind.Absolute, out uri) ? Answer(uri, ref type) : null;
