@@ -101,8 +101,9 @@ namespace XimalayaAudioDownloader
             Directory.CreateDirectory(FolderBox.Text);
             foreach (DataGridViewRow row in DownloadList.Rows)
             {
+                //文件名中不能用的字符（含路径分隔符）换成 _，文件只写在保存目录里
                 if ((bool)row.Cells[0].Value)
-                    CommonMethds.DownloadFile(row.Cells[4].Value.ToString(), Path.Combine(FolderBox.Text, row.Cells[3].Value.ToString()), row, StateLabel);
+                    CommonMethds.DownloadFile(row.Cells[4].Value.ToString(), Path.Combine(FolderBox.Text, string.Join("_", row.Cells[3].Value.ToString().Split(Path.GetInvalidFileNameChars()))), row, StateLabel);
             }
         }
 

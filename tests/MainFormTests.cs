@@ -120,20 +120,22 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J4：下载选中的两集，文件与替身给出的字节相同，行里显示大小和 100 并取消选择
+        //J4：下载选中的两集，文件与替身给出的字节相同，行里显示大小和 100 并取消选择；文件名里的斜杠换成 _
         [Fact]
         public void DownloadWritesCheckedRows()
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             using (MainForm form = Parse(SiteServer.AlbumUrl))
             {
+                form.DownloadList.Rows[1].Cells[3].Value = "第1/2集.m4a";
                 form.DownloadList.Rows[2].Cells[0].Value = false;
                 form.FolderBox.Text = folder;
                 form.DownloadButton.PerformClick();
+                string[] files = { "第一集 开篇.m4a", "第1_2集.m4a" };
                 for (int i = 0; i < 2; i++)
                 {
                     byte[] served = new WebClient().DownloadData((string)form.DownloadList.Rows[i].Cells[4].Value);
-                    Assert.Equal(served, File.ReadAllBytes(Path.Combine(folder, (string)form.DownloadList.Rows[i].Cells[3].Value)));
+                    Assert.Equal(served, File.ReadAllBytes(Path.Combine(folder, files[i])));
                 }
                 Assert.Equal(new object[] { "0.42MB", "0.19MB", "" }, Column(form, 6));
                 Assert.Equal(new object[] { 100, 100, 0 }, Column(form, 8));
@@ -143,19 +145,23 @@ namespace XimalayaAudioDownloader
             Directory.Delete(folder, true);
         }
 
-        //J4：替身应答 404 的网址，状态栏显示错误
+        //J4：替身应答 404 的网址、写不了的文件，状态栏显示错误；出错的下载不占着连接，后面的照常下载
         [Fact]
         public void DownloadFailingUrlShowsError3()
         {
-            using (MainForm form = Parse(SiteServer.RadioUrl))
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            using (MainForm form = Parse(SiteServer.AlbumUrl, SiteServer.RadioUrl))
             {
-                form.DownloadList.Rows[0].Cells[4].Value = "http://cdn5.lizhi.fm/audio/404.mp3";
-                form.DownloadList.Rows[1].Cells[0].Value = false;
-                form.FolderBox.Text = Path.GetTempPath();
+                Directory.CreateDirectory(Path.Combine(folder, "第一集 开篇.m4a"));
+                Directory.CreateDirectory(Path.Combine(folder, "第二集.m4a"));
+                form.DownloadList.Rows[3].Cells[4].Value = "http://cdn5.lizhi.fm/audio/404.mp3";
+                form.DownloadList.Rows[4].Cells[0].Value = false;
+                form.FolderBox.Text = folder;
                 form.DownloadButton.PerformClick();
                 Assert.Equal("网络连接超时，请检查网络连接后重试！(Error3)", form.StateLabel.Text);
-                Assert.Equal(true, form.DownloadList.Rows[0].Cells[0].Value);
+                Assert.Equal(new object[] { true, true, false, true, false }, Column(form, 0));
             }
+            Directory.Delete(folder, true);
         }
 
         //J4：进度为 50 的单元格左半画进度条，右半不画

@@ -105,7 +105,7 @@ namespace XimalayaAudioDownloader
             {
                 string strResult = "";
                 WebClient myWebClient = new WebClient();
-                Stream myStream = myWebClient.OpenRead(url);
+                using Stream myStream = myWebClient.OpenRead(url);
                 StreamReader sr = new StreamReader(myStream, Encoding.GetEncoding("utf-8"));
                 strResult = sr.ReadToEnd();
                 myStream.Close();
@@ -128,8 +128,8 @@ namespace XimalayaAudioDownloader
                 httpReq.Accept = "*/*";
                 httpReq.KeepAlive = true;
                 httpReq.Headers.Add("Accept-Language", "zh-cn,en-us;q=0.5");
-                HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
-                Stream respStream = httpResp.GetResponseStream();
+                using HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
+                using Stream respStream = httpResp.GetResponseStream();
                 StreamReader myReader = new StreamReader(respStream, System.Text.Encoding.UTF8);
                 string strResult = myReader.ReadToEnd();
                 myReader.Close();
@@ -265,7 +265,7 @@ namespace XimalayaAudioDownloader
 
                 string strResult = "";
                 WebClient myWebClient = new WebClient();
-                Stream myStream = myWebClient.OpenRead(getMetaDataURL);
+                using Stream myStream = myWebClient.OpenRead(getMetaDataURL);
                 StreamReader sr = new StreamReader(myStream, Encoding.GetEncoding("utf-8"));
                 strResult = sr.ReadToEnd();
                 myStream.Close();
@@ -294,11 +294,11 @@ namespace XimalayaAudioDownloader
 
                 HttpWebRequest Myrq = (HttpWebRequest)HttpWebRequest.Create(URL);//创建网络请求
                 Myrq.Timeout = 10000;
-                HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();//请求响应
+                using HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();//请求响应，出错时也会关闭
                 long totalBytes = myrp.ContentLength;//获取答应消息正文的长度
                 row.Cells[6].Value = (totalBytes / 1048576.0f).ToString("f2") + "MB";//更新文件大小
-                Stream st = myrp.GetResponseStream();//创建流对象进行读取
-                Stream so = new FileStream(filename, FileMode.Create);//创建本次下载产生文件的对象
+                using Stream st = myrp.GetResponseStream();//创建流对象进行读取
+                using Stream so = new FileStream(filename, FileMode.Create);//创建本次下载产生文件的对象
                 long totalDownloadedByte = 0;//已经下载的字节数
                 byte[] by = new byte[1024];
                 int osize = st.Read(by, 0, by.Length);//读取第一块数据
