@@ -71,7 +71,7 @@ namespace XimalayaAudioDownloader
             return text;
         }
 
-        //J1：主窗口有九列的下载列表和专辑树
+        //主窗口有九列的下载列表和专辑树
         [Fact]
         public void MainFormHoldsDownloadListAndSirialTree()
         {
@@ -83,7 +83,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J2：喜马拉雅专辑的三集加入列表，专辑加到专辑树
+        //喜马拉雅专辑的三集加入列表，专辑加到专辑树
         [Fact]
         public void ParseAlbumListsItsTracks()
         {
@@ -97,7 +97,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J3：荔枝FM电台的两期加入列表，电台加到专辑树
+        //荔枝FM电台的两期加入列表，电台加到专辑树
         [Fact]
         public void ParseRadioListsItsTracks()
         {
@@ -109,7 +109,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J2：没有 sound_ids 的网页
+        //没有 sound_ids 的网页
         [Fact]
         public void ParseWrongAlbumShowsMessage()
         {
@@ -120,7 +120,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J4：下载选中的两集，文件与替身给出的字节相同，行里显示大小和 100 并取消选择；文件名里的斜杠换成 _
+        //下载选中的两集，文件与替身给出的字节相同，行里显示大小和 100 并取消选择；文件名里的斜杠换成 _
         [Fact]
         public void DownloadWritesCheckedRows()
         {
@@ -145,7 +145,7 @@ namespace XimalayaAudioDownloader
             Directory.Delete(folder, true);
         }
 
-        //J4：替身应答 404 的网址、写不了的文件，状态栏显示错误；出错的下载不占着连接，后面的照常下载
+        //替身应答 404 的网址、写不了的文件，状态栏显示错误；出错的下载不占着连接，后面的照常下载
         [Fact]
         public void DownloadFailingUrlShowsError3()
         {
@@ -164,7 +164,7 @@ namespace XimalayaAudioDownloader
             Directory.Delete(folder, true);
         }
 
-        //J4：进度为 50 的单元格左半画进度条，右半不画
+        //进度为 50 的单元格左半画进度条，右半不画
         [Fact]
         public void ProgressCellPaintsItsBar()
         {
@@ -182,7 +182,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J5、J6：保存的列表导入后行相同（含选择和进度），每个专辑在树里只出现一次
+        //保存的列表导入后行相同（含选择和进度），每个专辑在树里只出现一次
         [Fact]
         public void SavedListLoadsBack()
         {
@@ -201,7 +201,7 @@ namespace XimalayaAudioDownloader
             File.Delete(path);
         }
 
-        //J6：不是列表的文件
+        //不是列表的文件
         [Fact]
         public void LoadWrongFileShowsMessage()
         {
@@ -215,7 +215,7 @@ namespace XimalayaAudioDownloader
             File.Delete(path);
         }
 
-        //J7：取消或勾选专辑，只改变该专辑的音频
+        //取消或勾选专辑，只改变该专辑的音频
         [Fact]
         public void SirialNodeChecksItsRows()
         {
@@ -229,7 +229,7 @@ namespace XimalayaAudioDownloader
             }
         }
 
-        //J8：按序号取列表中的一项，从 1 数起
+        //按序号取列表中的一项，从 1 数起
         [Fact]
         public void ItemByIndexGivesFirstAndLast()
         {
